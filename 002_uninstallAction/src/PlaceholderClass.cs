@@ -1,0 +1,9 @@
+namespace uninstallAction
+{
+    public class PlaceholderClass
+    {
+        public PlaceholderClass()
+        { 
+        }
+    }
+}
