@@ -154,7 +154,7 @@ namespace tppup
 			if (mutex.WaitOne(0, false))
 			{
 				// ターゲットが起動しているかの検査
-				Process[] pList = Process.GetProcessesByName(Config.TARGET_SOFT_PROCESS_NAME.Replace(".exe",""));
+				Process[] pList = Process.GetProcessesByName(Path.GetFileNameWithoutExtension(Config.TARGET_SOFT_PROCESS_NAME));
 				// ターゲットが見つかった場合
 				if (pList.Length > 0)
 				{
