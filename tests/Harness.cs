@@ -121,7 +121,7 @@ sealed class Harness : IDisposable
         foreach (CountdownEvent streams in programStreams)
             streams.Wait(TimeSpan.FromSeconds(30));
         foreach (Process process in started.Where(p => !p.HasExited))
-            process.Kill();
+            try { process.Kill(); } catch (System.ComponentModel.Win32Exception) { } // it ended meanwhile
         Directory.Delete(top, true);
     }
 }
