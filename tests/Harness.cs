@@ -22,6 +22,7 @@ sealed class Harness : IDisposable
     readonly string top = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
     public readonly string Dir, Served;
     public readonly int Port;
+    public bool Unsized; // the server's answers carry no Content-Length
     public readonly StringBuilder Log = new StringBuilder(), Output = new StringBuilder();
     readonly List<Process> started = new List<Process>();
     readonly List<CountdownEvent> programStreams = new List<CountdownEvent>();
@@ -54,7 +55,7 @@ sealed class Harness : IDisposable
             Write("app/update/test/" + f.local, f.data);
         Write(listPath, Bytes("<upinfo>" + string.Concat(files.Select(f => "<upfile><local>" + f.local + "</local><url>" + url + f.local
             + "</url><checksum>" + Md5(f.data) + "</checksum><mode>" + f.mode + "</mode></upfile>")) + "</upinfo>"));
-        Start("python3", "-u " + Root + "/stubs/update_server.py " + Served + " " + Port, Log);
+        Start("python3", "-u " + Root + "/stubs/update_server.py " + Served + " " + Port + (Unsized ? " unsized" : ""), Log);
         Until(() => { try { new TcpClient("127.0.0.1", Port).Close(); return true; } catch (SocketException) { return false; } }, "the server");
     }
 

@@ -26,6 +26,8 @@ public class UpdaterTests
         {
             File.WriteAllText(Path.Combine(h.Dir, "a.txt"), "old a");
             File.WriteAllText(Path.Combine(h.Dir, "b.txt"), "b");
+            File.WriteAllText(Path.Combine(h.Dir, "a.txt.temp"), "left by an earlier run");
+            h.Unsized = true;
             h.Serve(List, ("a.txt", Bytes("new a"), "copy"), ("b.txt", Bytes("b"), "copy"), ("sub/c.txt", Bytes("c"), "copy"));
             h.Updater();
             Until(() => Text(h.Output).Contains(h.Started("tpp.exe")), "T++ to start");
@@ -91,6 +93,28 @@ public class UpdaterTests
             Assert.True(updater.WaitForExit(60000), "the updater did not end");
             Assert.False(File.Exists(Path.Combine(h.Dir, "big.bin.temp")));
             Assert.Equal("old", File.ReadAllText(Path.Combine(h.Dir, "big.bin")));
+            updater.WaitForExit();
+            Assert.DoesNotContain(h.Started("tpp.exe"), Text(h.Output));
+        }
+    }
+
+    [Theory]
+    [InlineData("copy")] // the listed file is missing on the server
+    [InlineData("execute")] // the served installer is not the one listed
+    public void FailedDownloadOrWrongInstaller_EndsTheUpdateWithoutRunningIt(string mode)
+    {
+        using (var h = new Harness())
+        {
+            h.Serve(List, ("setup.exe", File.ReadAllBytes(Path.Combine(h.Dir, "tpp.exe")), mode));
+            string served = Path.Combine(h.Served, "app/update/test/setup.exe");
+            if (mode == "copy")
+                File.Delete(served);
+            else
+                File.AppendAllText(served, "changed");
+            var updater = h.Updater();
+            Assert.True(updater.WaitForExit(60000), "the updater did not end");
+            updater.WaitForExit();
+            Assert.DoesNotContain("started", Text(h.Output));
         }
     }
 

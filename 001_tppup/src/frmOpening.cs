@@ -231,16 +231,18 @@ namespace tppup
 		private XmlDocument ReadDownInfo(string down_info_address)
 		{
 			// xmlの取得
-			XmlTextReader xmlTr = new XmlTextReader(down_info_address);
-			xmlTr.DtdProcessing = DtdProcessing.Ignore;
-			xmlTr.XmlResolver = null;
-			xmlTr.Read();
+			using( XmlTextReader xmlTr = new XmlTextReader(down_info_address) )
+			{
+				xmlTr.DtdProcessing = DtdProcessing.Ignore;
+				xmlTr.XmlResolver = null;
+				xmlTr.Read();
 			
-			// xmlのロード
-			XmlDocument xmlDoc = new XmlDocument();
-			xmlDoc.Load(xmlTr);
+				// xmlのロード
+				XmlDocument xmlDoc = new XmlDocument();
+				xmlDoc.Load(xmlTr);
 
-			return xmlDoc;
+				return xmlDoc;
+			}
 		}
 
 		private void DownCodeText()
@@ -423,14 +425,27 @@ namespace tppup
 							{
 								ShowLogLabel( "ダウンロード失敗" );
 								Application.DoEvents();
-								break;		// 全ファイル確定処理を保留
+								return -1;		// 更新を打ち切り、ターゲットは起動しない
+							}
+
+							// 中止処理
+							if( canceled == true )
+							{
+								return -1;
 							}
 
 							Application.DoEvents();
 
-							// executeなら実行
+							// executeなら、チェックサムを確かめてから実行
 							if( fileinfo["mode"].InnerText == "execute" )
 							{
+								if( ReadMD5(fileinfo["local"].InnerText) != fileinfo["checksum"].InnerText )
+								{
+									ShowLogLabel( "ダウンロード失敗" );
+									Application.DoEvents();
+									return -1;
+								}
+
 								string mesExecute = String.Format("新しいバージョンの{0}が見つかりました\nインストールファイルを実行します",Config.TARGET_SOFT_NAME);
 								MessageBox.Show(mesExecute,Config.SOFT_TITLE);
 								ShowLogLabel("インストール中");
@@ -486,11 +501,11 @@ namespace tppup
 
 			Stream resStream = res.GetResponseStream();
 
-			FileStream fs = File.OpenWrite(tmpLocal);
+			FileStream fs = File.Create(tmpLocal);
 			int contentLength = (int)res.ContentLength;
 
 			progressBar.Value = 0;
-			progressBar.Maximum = contentLength;
+			progressBar.Maximum = Math.Max(contentLength, 0);	// 長さ不明(-1)なら0
 
 			byte[] buffer = new Byte[1024];
 			int retSize;
@@ -517,7 +532,7 @@ namespace tppup
 				}
 
 				fs.Write(buffer, 0, retSize);
-				progressBar.Value += retSize;
+				progressBar.Value = Math.Min(progressBar.Value + retSize, progressBar.Maximum);
 				ttlSize += retSize;
 
 				ShowLogLabelFileSize(ttlSize/1000, contentLength/1000);

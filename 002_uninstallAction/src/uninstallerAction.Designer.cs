@@ -86,17 +86,19 @@ namespace uninstallAction {
         private System.Xml.XmlDocument ReadDownInfo(string down_info_address)
         {
             // XML ファイルをダウンロード 
-            System.Xml.XmlTextReader tr = new System.Xml.XmlTextReader(down_info_address);
-            tr.DtdProcessing = System.Xml.DtdProcessing.Prohibit;
-            tr.XmlResolver = null;
+            using (System.Xml.XmlTextReader tr = new System.Xml.XmlTextReader(down_info_address))
+            {
+                tr.DtdProcessing = System.Xml.DtdProcessing.Prohibit;
+                tr.XmlResolver = null;
 
-            // XML ファイルの解析を開始
-            tr.Read();
+                // XML ファイルの解析を開始
+                tr.Read();
 
-            System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
-            doc.Load(tr);
+                System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
+                doc.Load(tr);
 
-            return doc;
+                return doc;
+            }
         }
 
         /// <summary> 
