@@ -8,7 +8,7 @@ dir=${1:-$(mktemp -d)}
 mkdir -p "$dir"
 dir=$(cd "$dir" && pwd)
 dotnet build "$root/tpp.slnx" -nologo -v q >/dev/null
-cp "$root"/001_tppup/bin/Debug/net48/* "$root/stubs/tpp/bin/Debug/net48/tpp.exe" "$dir"
+cp "$root"/tppup/bin/Debug/net48/* "$root/stubs/tpp/bin/Debug/net48/tpp.exe" "$dir"
 port=$(python3 -c 'import socket; s = socket.socket(); s.bind(("127.0.0.1", 0)); print(s.getsockname()[1])')
 python3 "$root/stubs/update_server.py" "$root/stubs/update-server" "$port" &
 trap "kill $!" EXIT

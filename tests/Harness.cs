@@ -31,7 +31,7 @@ sealed class Harness : IDisposable
     {
         Dir = Directory.CreateDirectory(Path.Combine(top, "install")).FullName;
         Served = Path.Combine(top, "server");
-        foreach (string file in Directory.GetFiles(Build("001_tppup")).Append(Path.Combine(Build("stubs/tpp"), "tpp.exe")))
+        foreach (string file in Directory.GetFiles(Build("tppup")).Append(Path.Combine(Build("stubs/tpp"), "tpp.exe")))
             File.Copy(file, Path.Combine(Dir, Path.GetFileName(file)));
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
