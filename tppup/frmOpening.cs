@@ -297,7 +297,7 @@ namespace tppup
 			// url確定処理
 			try
 			{
-				// 管理区が指定した情報ファイル位置
+				// 管理者が指定した情報ファイル位置
 				string upurl = "";
 				if( File.Exists(strUpUrlFile) == true )
 				{
@@ -307,7 +307,7 @@ namespace tppup
 					}
 				}
 
-				// 管理区が指定してなければ
+				// 管理者が指定してなければ
 				if( upurl.CompareTo("") == 0 )
 				{
 					// リリース情報から最新を探しておく
@@ -363,13 +363,13 @@ namespace tppup
 							return -1;
 						}
 
-						string locFileName = Path.GetFileName( fileinfo["local"].InnerText.Trim() );	// 最終局所名
+						string locFileName = Path.GetFileName( fileinfo["local"].InnerText.Trim() );	// ローカルのファイル名
 
 						if( locFileName.ToLower().CompareTo(strMyName.ToLower()) == 0 )
 						{
 							try
 							{
-								string locFilePathName = fileinfo["local"].InnerText;	// フルパスの局所名
+								string locFilePathName = fileinfo["local"].InnerText;	// ローカルのフルパス
 
 								ShowLogLabel( locFilePathName+" をダウンロード中...");
 								ShowLogLabelCount(1,list.Count);
@@ -407,13 +407,13 @@ namespace tppup
 							return -1;
 						}
 
-						string locFileName = Path.GetFileName( fileinfo["local"].InnerText.Trim() );	// 最終局所名
+						string locFileName = Path.GetFileName( fileinfo["local"].InnerText.Trim() );	// ローカルのファイル名
 
 						if( locFileName.ToLower().CompareTo( strMyName.ToLower() ) != 0 )
 						{
 							try
 							{
-								string locFilePathName = fileinfo["local"].InnerText;	// フルパスの局所名
+								string locFilePathName = fileinfo["local"].InnerText;	// ローカルのフルパス
 
 								ShowLogLabel( locFilePathName+" をダウンロード中...");
 								ShowLogLabelCount(++itemNow,list.Count);
